@@ -1,0 +1,5 @@
+using System.Windows.Forms;
+
+namespace TrainEdgeLauncher {
+    public enum Phase { Idle, Checking, Downloading, Finishing }
+}
