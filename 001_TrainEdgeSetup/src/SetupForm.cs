@@ -33,7 +33,7 @@ namespace TrainEdgeSetup
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
             // Layout coordinates below are written for 96 DPI and scaled by the framework; OnPaint
-            // scales its own drawing with DeviceDpi.
+            // scales its own drawing with the DPI of its Graphics.
             AutoScaleMode = AutoScaleMode.Dpi; AutoScaleDimensions = new SizeF(96, 96);
             ClientSize = new Size(640, 470);
             BackColor = Setup.Back; ForeColor = Setup.Cream;
@@ -88,7 +88,7 @@ namespace TrainEdgeSetup
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-            float dpi = DeviceDpi / 96f;
+            float dpi = g.DpiX / 96f;
             Rectangle top = new Rectangle(0, 0, ClientSize.Width, (int)(210 * dpi));
             if (banner != null) {
                 // Cover-style scaling: the larger ratio fills the whole strip and crops the
