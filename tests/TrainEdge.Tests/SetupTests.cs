@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
 using TrainEdgeSetup;
@@ -10,15 +11,10 @@ namespace TrainEdge.Tests
 {
     public class SetupTests
     {
-        static string NewDir()
-        {
-            return Path.Combine(Path.GetTempPath(), "te_test_" + Guid.NewGuid().ToString("N"));
-        }
-
         [Fact]
         public void InstallWritesLauncherIniUninstallerAndEntry()
         {
-            string dir = NewDir();
+            string dir = Helpers.NewDir();
             Setup.Install(dir, false, false, s => { });
 
             Assert.Equal(File.ReadAllBytes(typeof(TrainEdgeLauncher.Program).Assembly.Location),
@@ -35,7 +31,7 @@ namespace TrainEdge.Tests
         [Fact]
         public void ReinstallKeepsIniAndReplacesOnlyThePlaceholderAddress()
         {
-            string placeholder = NewDir(), own = NewDir();
+            string placeholder = Helpers.NewDir(), own = Helpers.NewDir();
             Directory.CreateDirectory(placeholder);
             Directory.CreateDirectory(own);
             File.WriteAllText(Path.Combine(placeholder, "launcher.ini"), "[Launcher]\r\nServerUrl=http://SERWER/trainedge/\r\nGameArgs=-log\r\n");
@@ -49,6 +45,38 @@ namespace TrainEdge.Tests
             Assert.DoesNotContain("SERWER", upgraded);
             Assert.Contains("GameArgs=-log", upgraded);
             Assert.Equal("[Launcher]\r\nServerUrl=http://my.host/te/\r\n", File.ReadAllText(Path.Combine(own, "launcher.ini")));
+        }
+
+        [Fact]
+        public void SilentUninstallRemovesLauncherAndEntryKeepsGameAndRemovesOnlyAnEmptyFolder()
+        {
+            string withGame = Helpers.NewDir(), bare = Helpers.NewDir();
+            Setup.Install(withGame, false, false, s => { });
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(withGame, "Game")).FullName, "a.pak"), "x");
+            Uninstall(withGame);
+
+            foreach (string f in new[] { "TrainEdgeLauncher.exe", "launcher.ini", "uninstall.exe" })
+                Assert.False(File.Exists(Path.Combine(withGame, f)), f);
+            Assert.Null(Registry.CurrentUser.OpenSubKey(Setup.RegKey));
+            Assert.True(File.Exists(Path.Combine(withGame, "Game", "a.pak")));
+
+            Setup.Install(bare, false, false, s => { });
+            Uninstall(bare);
+            Assert.False(Directory.Exists(bare));
+        }
+
+        /// <summary>
+        /// Runs the installed uninstall.exe as the uninstall entry does and waits for the second
+        /// phase, whose last step hands the deletion of its temp copy to cmd.exe.
+        /// </summary>
+        static void Uninstall(string dir)
+        {
+            string log = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".log");
+            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(dir, "uninstall.exe"), "/uninstall /S") { UseShellExecute = false };
+            psi.EnvironmentVariables["PATH"] = Path.Combine(Helpers.Root, "stubs") + Path.PathSeparator + psi.EnvironmentVariables["PATH"];
+            psi.EnvironmentVariables["TRAINEDGE_STUB_LOG"] = log;
+            Process.Start(psi).WaitForExit();
+            Helpers.WaitUntil(() => File.Exists(log) && File.ReadAllText(log).Contains("trainedge_uninstall.exe"));
         }
     }
 }
