@@ -38,10 +38,16 @@ namespace TrainEdge.Tests
             return dir;
         }
 
-        public static void WaitUntil(Func<bool> done, int seconds = 30)
+        /// <summary>Polls until done or the time is up; returns whether it got done.</summary>
+        public static bool WaitUntil(Func<bool> done, int seconds = 30)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            while (!done() && sw.Elapsed.TotalSeconds < seconds) Thread.Sleep(100);
+            while (sw.Elapsed.TotalSeconds < seconds)
+            {
+                if (done()) return true;
+                Thread.Sleep(100);
+            }
+            return done();
         }
     }
 
@@ -75,8 +81,7 @@ namespace TrainEdge.Tests
         /// <summary>Waits for a request log line that holds all the given parts.</summary>
         public bool Logged(params string[] parts)
         {
-            Helpers.WaitUntil(() => { lock (log) return log.Any(l => parts.All(l.Contains)); }, 5);
-            lock (log) return log.Any(l => parts.All(l.Contains));
+            return Helpers.WaitUntil(() => { lock (log) return log.Any(l => parts.All(l.Contains)); }, 5);
         }
 
         ProcessStartInfo Python(string game, string version, string extra)
