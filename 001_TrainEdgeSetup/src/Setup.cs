@@ -96,7 +96,7 @@ namespace TrainEdgeSetup
                     string p = Path.GetFullPath(Path.Combine(target, e.FullName));
                     // Skips any entry whose resolved path falls outside the Game folder, for
                     // example one that uses "..", so extraction cannot write elsewhere on disk.
-                    if (!p.StartsWith(Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!p.StartsWith(Path.GetFullPath(target) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                     // Zip entries ending in a slash are directories. Without this branch
                     // File.Create would fail on them.
                     if (e.FullName.EndsWith("/") || e.FullName.EndsWith("\\"))
