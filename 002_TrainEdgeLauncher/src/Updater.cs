@@ -69,7 +69,7 @@ namespace TrainEdgeLauncher {
             foreach (ManifestFile f in m.files) {
                 f.path = NormalizeRel(f.path);
                 f.sha256 = (f.sha256 ?? "").ToLowerInvariant();
-                if (f.sha256.Length != 64) throw new Exception("Zły skrót w manifeście: " + f.path);
+                if (f.sha256.Length != 64 || !f.sha256.All(Uri.IsHexDigit)) throw new Exception("Zły skrót w manifeście: " + f.path);
             }
             if (string.IsNullOrEmpty(m.exe)) m.exe = "TrainEdge.exe";
             return m;

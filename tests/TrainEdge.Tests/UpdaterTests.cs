@@ -156,9 +156,11 @@ namespace TrainEdge.Tests
         }
 
         [Fact]
-        public void FetchManifestRejectsAShortHashAndNormalisesTheRest()
+        public void FetchManifestRejectsAShortOrNonHexHashAndNormalisesTheRest()
         {
             Exception e = Assert.Throws<Exception>(() => Fetch(OneFile("a.pak", Sha.Substring(1))));
+            Assert.StartsWith("Zły skrót", e.Message);
+            e = Assert.Throws<Exception>(() => Fetch(OneFile("a.pak", Sha.Substring(1) + "g")));
             Assert.StartsWith("Zły skrót", e.Message);
 
             Manifest m = Fetch(OneFile("TrainEdge\\\\Content\\\\a.pak", Sha.ToUpperInvariant()));
