@@ -390,7 +390,7 @@ namespace TrainEdgeSetup
             // be deleted.
             Thread.Sleep(1200);
             foreach (Process p in Process.GetProcessesByName("TrainEdgeLauncher"))
-                try { p.Kill(); } catch { }
+                try { p.Kill(); p.WaitForExit(3000); } catch { }
             try { File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                               AppName + ".lnk")); } catch { }
             try

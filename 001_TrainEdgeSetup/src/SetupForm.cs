@@ -116,6 +116,14 @@ namespace TrainEdgeSetup
                 g.DrawLine(pen, 0, top.Bottom, top.Width, top.Bottom);
         }
 
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            // Cancel is disabled only while the install runs; the title-bar close is refused then
+            // too, so the form is not disposed under the background task.
+            if (!btnCancel.Enabled && e.CloseReason == CloseReason.UserClosing) e.Cancel = true;
+            base.OnFormClosing(e);
+        }
+
         void DoInstall()
         {
             string dir = dirBox.Text.Trim();

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using TrainEdgeSetup;
 using Xunit;
@@ -26,6 +28,35 @@ namespace TrainEdge.Tests
                 Assert.Equal(dir, key.GetValue("InstallLocation"));
                 Assert.Equal("\"" + Path.Combine(dir, "uninstall.exe") + "\" /uninstall", key.GetValue("UninstallString"));
             }
+        }
+
+        [Fact]
+        public void TheSetupWindowStaysOpenUntilItsInstallEnds()
+        {
+            string dir = Helpers.NewDir();
+            bool closedBeforeTheEnd = false;
+            using (SetupForm form = new SetupForm())
+            {
+                form.Controls.OfType<TextBox>().Single().Text = dir;
+                foreach (CheckBox box in form.Controls.OfType<CheckBox>()) box.Checked = false;
+                Button install = form.Controls.OfType<Button>().Single(b => b.Text == "ZAINSTALUJ");
+                form.FormClosed += delegate { closedBeforeTheEnd = install.Text != "ZAKOŃCZ"; };
+                // Answers No to the firewall question and closes the window once ZAKOŃCZ is offered.
+                Timer timer = new Timer { Interval = 200 };
+                Stopwatch sw = Stopwatch.StartNew();
+                timer.Tick += delegate
+                {
+                    foreach (Form question in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
+                        question.Controls.OfType<Button>().Single(b => b.Text.Contains("No")).PerformClick();
+                    if (install.Text == "ZAKOŃCZ") form.Close();
+                    if (sw.Elapsed.TotalSeconds > 60) Application.Exit();
+                };
+                form.Shown += delegate { install.PerformClick(); form.Close(); timer.Start(); };
+                Application.Run(form);
+                timer.Stop();
+            }
+            Assert.False(closedBeforeTheEnd);
+            Assert.True(File.Exists(Path.Combine(dir, "uninstall.exe")));
         }
 
         [Fact]
