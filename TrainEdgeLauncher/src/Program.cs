@@ -10,11 +10,6 @@ namespace TrainEdgeLauncher
     {
         public const string Version = "1.0.0";
 
-        /// <summary>
-        /// Value of the TLS 1.3 flag, which the 4.5 enum does not name; cast so it can be OR-ed in.
-        /// </summary>
-        const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
-
         /// <summary>Katalog w którym stoi launcher - tam jest launcher.ini i domyślnie folder TrainEdge.</summary>
         public static string ExeDir
         {
@@ -43,7 +38,7 @@ namespace TrainEdgeLauncher
                 // Missing on older systems; failure only means bitmap-scaled rendering.
                 try { SetProcessDPIAware(); } catch { }
                 // TLS 1.2 i 1.3 dla .NET 4.x.
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | Tls13;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                 // Raises the per-host limit above the default so parallel downloads are not
                 // serialized.
                 ServicePointManager.DefaultConnectionLimit = 8;
