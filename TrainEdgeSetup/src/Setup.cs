@@ -295,11 +295,11 @@ namespace TrainEdgeSetup
                 // single elevation prompt.
                 string bat =
                     "@echo off\r\n" +
-                    "netsh advfirewall firewall delete rule name=\"Pociag na krawedzi (TrainEdge)\" >nul 2>&1\r\n" +
-                    "netsh advfirewall firewall add rule name=\"Pociag na krawedzi (TrainEdge)\" dir=in action=allow protocol=UDP localport=7777,7778 profile=any\r\n" +
-                    "netsh advfirewall firewall add rule name=\"Pociag na krawedzi (TrainEdge)\" dir=in action=allow program=\"" +
+                    "netsh advfirewall firewall delete rule name=\"" + FwRule + "\" >nul 2>&1\r\n" +
+                    "netsh advfirewall firewall add rule name=\"" + FwRule + "\" dir=in action=allow protocol=UDP localport=7777,7778 profile=any\r\n" +
+                    "netsh advfirewall firewall add rule name=\"" + FwRule + "\" dir=in action=allow program=\"" +
                     Path.Combine(d, "Game", "TrainEdge.exe") + "\" enable=yes profile=any\r\n" +
-                    "netsh advfirewall firewall add rule name=\"Pociag na krawedzi (TrainEdge)\" dir=in action=allow program=\"" +
+                    "netsh advfirewall firewall add rule name=\"" + FwRule + "\" dir=in action=allow program=\"" +
                     Path.Combine(d, "Game", "TrainEdge", "Binaries", "Win64", "TrainEdge.exe") + "\" enable=yes profile=any\r\n" +
                     "exit /b 0\r\n";
                 // Encoding.Default writes the ANSI code page, which cmd reads; a UTF-8 BOM would
