@@ -98,7 +98,7 @@ namespace TrainEdgeSetup
                 float sw = top.Width / scale, sh = top.Height / scale;
                 // The crop is anchored 35% from the left and centred vertically rather than
                 // centred on both axes.
-                g.DrawImage(banner, (RectangleF)top, new RectangleF((banner.Width - sw) * 0.35f, (banner.Height - sh) * 0.5f, sw, sh), GraphicsUnit.Pixel);
+                g.DrawImage(banner, top, new RectangleF((banner.Width - sw) * 0.35f, (banner.Height - sh) * 0.5f, sw, sh), GraphicsUnit.Pixel);
             }
             // Dark-to-clear gradient from the left keeps the title readable over the banner.
             using (var lb = new System.Drawing.Drawing2D.LinearGradientBrush(top,
