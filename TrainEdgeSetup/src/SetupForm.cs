@@ -181,7 +181,7 @@ namespace TrainEdgeSetup
                     btnInstall.Text = "ZAKOŃCZ"; btnInstall.Enabled = true; btnCancel.Visible = false;
                     if (cbRun.Checked) {
                         try {
-                            string target = Setup.IsFull ? Setup.GameExe(dir) : Path.Combine(Path.GetFullPath(dir), "TrainEdgeLauncher.exe");
+                            string target = Setup.IsFull ? Setup.GameExe(dir) : Path.Combine(Path.GetFullPath(dir), Setup.LauncherExe);
                             Process.Start(new System.Diagnostics.ProcessStartInfo(target) { WorkingDirectory = Path.GetDirectoryName(target) });
                         } catch { }
                         Close();
