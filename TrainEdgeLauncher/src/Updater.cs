@@ -62,8 +62,7 @@ namespace TrainEdgeLauncher {
 
         public Manifest FetchManifest() {
             string txt = GetText("manifest.json");
-            JavaScriptSerializer js = Json();
-            Manifest m = js.Deserialize<Manifest>(txt);
+            Manifest m = Json().Deserialize<Manifest>(txt);
             if (m == null || m.files == null || string.IsNullOrEmpty(m.version))
                 throw new Exception("Nieprawidłowy manifest.json na serwerze.");
             foreach (ManifestFile f in m.files) {
