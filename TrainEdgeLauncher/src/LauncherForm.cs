@@ -252,7 +252,6 @@ namespace TrainEdgeLauncher
                 {
                     var plan = up.Plan(m, repair, ct);
                     need = plan.Count;
-                    bytes = 0;
                     foreach (var f in plan) bytes += f.size;
                     // A nonempty plan is downloaded only when applying; an empty plan with a
                     // version mismatch is still applied so the installed version record is
@@ -498,7 +497,7 @@ namespace TrainEdgeLauncher
             {
                 // Drawn twice, offset by two pixels, to form a shadow under the title.
                 using (SolidBrush bs = new SolidBrush(Color.FromArgb(180, 0, 0, 0))) g.DrawString("POCIĄG NA KRAWĘDZI", fTitle, bs, Px(42), Px(55));
-                using (SolidBrush bg2 = new SolidBrush(Theme.Brass)) g.DrawString("POCIĄG NA KRAWĘDZI", fTitle, bg2, Px(40), Px(52));
+                using (SolidBrush bBrass = new SolidBrush(Theme.Brass)) g.DrawString("POCIĄG NA KRAWĘDZI", fTitle, bBrass, Px(40), Px(52));
             }
 
             string inst = up.InstalledVersion();
