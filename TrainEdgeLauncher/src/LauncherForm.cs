@@ -332,7 +332,7 @@ namespace TrainEdgeLauncher
                 ProcessStartInfo psi = new ProcessStartInfo(exe, cfg.GameArgs);
                 psi.WorkingDirectory = Path.GetDirectoryName(exe);
                 // Started directly, so exe must be a real executable path and arguments come from
-                // game_args.
+                // GameArgs.
                 psi.UseShellExecute = false;
                 Process.Start(psi);
                 status = "Uruchamianie gry...";

@@ -10,7 +10,7 @@ namespace TrainEdgeLauncher
     {
         public const string Version = "1.0.0";
 
-        /// <summary>Katalog w którym stoi launcher - tam jest launcher.ini i domyślnie folder TrainEdge.</summary>
+        /// <summary>Katalog w którym stoi launcher - tam jest launcher.ini i domyślnie folder Game.</summary>
         public static string ExeDir
         {
             get
